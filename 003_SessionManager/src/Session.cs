@@ -217,7 +217,7 @@ namespace SessionManager
                             // statuses include it for diagnosis.
                             if (IsTransientStatus(resp.StatusCode))
                                 throw new HttpRequestException($"HTTP {(int)resp.StatusCode} {resp.ReasonPhrase}");
-                            throw new HttpRequestException($"HTTP {(int)resp.StatusCode} {resp.ReasonPhrase} | {text}");
+                            throw new ApiException($"HTTP {(int)resp.StatusCode} {resp.ReasonPhrase} | {text}");
                         }
 
                         // Any top-level object with an "error" key is an API failure even under
@@ -254,7 +254,7 @@ namespace SessionManager
                         {
                             if (IsTransientStatus(resp.StatusCode))
                                 throw new HttpRequestException($"HTTP {(int)resp.StatusCode} {resp.ReasonPhrase}");
-                            throw new HttpRequestException($"HTTP {(int)resp.StatusCode} {resp.ReasonPhrase} | {payload}");
+                            throw new ApiException($"HTTP {(int)resp.StatusCode} {resp.ReasonPhrase} | {payload}");
                         }
 
                         var ctype = resp.Content.Headers.ContentType?.MediaType ?? "";
@@ -285,7 +285,7 @@ namespace SessionManager
                             var err = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
                             if (IsTransientStatus(resp.StatusCode))
                                 throw new HttpRequestException($"HTTP {(int)resp.StatusCode} {resp.ReasonPhrase}");
-                            throw new HttpRequestException($"HTTP {(int)resp.StatusCode} {resp.ReasonPhrase} | {err}");
+                            throw new ApiException($"HTTP {(int)resp.StatusCode} {resp.ReasonPhrase} | {err}");
                         }
 
                         if (ctype.IndexOf("application/json", StringComparison.OrdinalIgnoreCase) >= 0)
