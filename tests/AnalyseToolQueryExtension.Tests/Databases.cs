@@ -28,6 +28,15 @@ namespace AnalyseToolQueryExtension.Tests
 
         public static readonly string Mes = Create("MesDatabase.sql", "MesSampleRows.sql");
 
-        static Databases() => OracleConnection.DataSources[MesServer] = Mes;
+        // On port 1433, where the ConString's sqlserver.example reaches it (README: the hosts entry).
+        public static readonly TdsServer.TdsServer ProductAnalyse = new TdsServer.TdsServer(1433, Create("ProductAnalyseDatabase.sql", "ProductAnalyseSampleRows.sql"));
+
+        public static string SqlServer(int port) => $"Data Source=127.0.0.1,{port};Initial Catalog=ProductionAnalyze;User ID=u;Password=p;Encrypt=false";
+
+        static Databases()
+        {
+            OracleConnection.DataSources[MesServer] = Mes;
+            ProductAnalyse.Start();
+        }
     }
 }
