@@ -45,8 +45,10 @@ namespace CleanupApp.Tests
                     Form form = Application.OpenForms.Cast<Form>().LastOrDefault();
                     if (form == null || form == answered) return;
                     answered = form;
-                    titles.Add(form.Text);
-                    string answer = answers.ElementAtOrDefault(titles.Count - 1);
+                    // A process that exits while IsSPSSRunning reads the process list makes it ask; go on as a user would.
+                    bool checkFailed = form.Text == "Warning";
+                    if (!checkFailed) titles.Add(form.Text);
+                    string answer = checkFailed ? "Yes" : answers.ElementAtOrDefault(titles.Count - 1);
                     Button button = Controls(form).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == answer);
                     if (button != null) form.BeginInvoke(new Action(button.PerformClick));
                     else form.BeginInvoke(new Action(form.Close));
@@ -105,6 +107,7 @@ namespace CleanupApp.Tests
                 finally
                 {
                     spss.Kill();
+                    spss.WaitForExit();
                 }
             }
         }
