@@ -37,6 +37,10 @@ namespace AnalyseToolQueryExtension.Tests
 
             await ProductAnalyseDataBaseClient.Disconnect();
             Assert.Null(await ProductAnalyseDataBaseClient.GetConnection(autoReconnect: false));
+
+            SqlConnection.ClearAllPools(); // closes the pooled sockets; the stand-in takes the next connection
+            await ProductAnalyseDataBaseClient.Connect(Databases.SqlServer(Databases.ProductAnalyse.Port));
+            Assert.Equal(ConnectionState.Open, (await ProductAnalyseDataBaseClient.GetConnection(false)).State);
         }
 
         [Fact]
