@@ -134,9 +134,9 @@ namespace SessionManager
                 // Méret, ha van
                 long? total = response.Content.Headers.ContentLength;
 
-                // A bare file name has no directory part; "." keeps CreateDirectory from receiving
-                // null.
-                Directory.CreateDirectory(Path.GetDirectoryName(savePath) ?? ".");
+                // A bare file name has no directory part; its full path puts it into the working
+                // folder.
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(savePath)));
                 var sw = Stopwatch.StartNew();
                 long lastBytes = 0;
 

@@ -26,6 +26,11 @@ namespace SessionExample
             Console.WriteLine($"Token valid for {info.User} on {info.Host}, created {info.Created}");
 
             GetVersionsResponse versions = await session.GetVersionsAsync();
+            if (versions.Versions.Count == 0)
+            {
+                Console.WriteLine("Application 7 has no versions.");
+                return;
+            }
             foreach (VersionInfo v in versions.Versions)
                 Console.WriteLine($"  #{v.Id} {v.Version} {v.ReleasedDate} {v.Name}{(v.IsPreview != 0 ? " (preview)" : "")}");
             Console.WriteLine("Groups: " + string.Join(", ", versions.VersionGroups.Keys));

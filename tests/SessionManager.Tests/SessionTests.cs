@@ -92,6 +92,19 @@ namespace SessionManager.Tests
             Assert.Equal(File.ReadAllText(source), File.ReadAllText(target));
             Assert.Equal(new FileInfo(source).Length, reports[reports.Count - 1].TotalBytes);
             Assert.Equal(100, reports[reports.Count - 1].Percent);
+
+            // A bare file name saves into the working folder.
+            string previous = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(target));
+            try
+            {
+                await s.DownloadVersionFileAsync(2, "notes-2.txt");
+                Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(target), "notes-2.txt")));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(previous);
+            }
         }
 
         [Fact]
