@@ -64,13 +64,11 @@ namespace AnalyseToolQueryExtension
         public static async Task Disconnect()
         {
             if (_connection == null) return;
-            // EndRequest runs outside the try block, so an exception from it leaves the connection
-            // open and the field not null.
-            _connection.EndRequest();
-            // Closing cursors is best effort. Errors are swallowed because the link may already be
-            // down.
+            // Ending the request and closing cursors is best effort. Errors are swallowed because
+            // the link may already be down or the connection was never opened.
             try
             {
+                _connection.EndRequest();
                 using (OracleCommand cmd = _connection.CreateCommand())
                 {
                     cmd.CommandText = "BEGIN DBMS_SESSION.CLOSE_ALL_CURSORS; END;";

@@ -19,7 +19,7 @@ namespace AnalyseToolQueryExtension
 
         private const
             string ConString =
-                "Data Source=sqlserver.example;Initial Catalog=ProductionAnalyze;Persist Security Info=False;User ID=<user>;Password=<password>;TrustServerCertificate=True;MultipleActiveResultSets=True";
+                "Data Source=sqlserver.example;Initial Catalog=ProductionAnalyze;Persist Security Info=False;User ID=<user>;Password=<password>;TrustServerCertificate=False;MultipleActiveResultSets=True";
 
         
 

@@ -67,20 +67,18 @@ namespace AnalyseToolQueryExtension
                 cmd.FetchSize = 1000;
                 cmd.InitialLONGFetchSize = -1;
 
-                // Если наследует QueryResult, то присваиваем свойства
-                if ((object)queryFunc is QueryResult qr)
+                T result = await queryFunc.Invoke(cmd);
+
+                // Если результат наследует QueryResult, то присваиваем свойства
+                if (result is QueryResult qr)
                 {
-                    qr.SessionId = connection.AccessToken.ToString();
+                    qr.SessionId = connection.AccessToken?.ToString();
                     qr.PoolEntry = connection.Database;
 
-                    T result = await queryFunc.Invoke(cmd);
-
                     DebugTerminal.Send($"-Query : {qr.Name} | Time : {qr.GetMs}ms");
-
-                    return result;
                 }
 
-                return await queryFunc.Invoke(cmd);
+                return result;
             }
             catch (OracleException oex)
             {
@@ -133,16 +131,16 @@ namespace AnalyseToolQueryExtension
                 using SqlCommand cmd = connection.CreateCommand();
                 cmd.CommandText = sql;
 
-                // Если наследует QueryResult, то присваиваем свойства
-                if ((object)queryFunc is QueryResult qr)
+                T result = await queryFunc.Invoke(cmd);
+
+                // Если результат наследует QueryResult, то присваиваем свойства
+                if (result is QueryResult qr)
                 {
                     qr.SessionId = connection.AccessToken;
                     qr.PoolEntry = connection.Database;
-
-                    return await queryFunc.Invoke(cmd);
                 }
 
-                return await queryFunc.Invoke(cmd);
+                return result;
             }
             catch (SqlException qex)
             {
@@ -202,12 +200,12 @@ namespace AnalyseToolQueryExtension
             #region Zero Query
 
             StringResult beforeUnitIdResult = await GetBeforeUnitId(unitId);
-            DebugTerminal.Send($"Query : {beforeUnitIdResult.Name} | Time : {beforeUnitIdResult.GetMs}ms");
-            unitInfo.BeforeUnitId = beforeUnitIdResult.Value;
+            DebugTerminal.Send($"Query : {beforeUnitIdResult?.Name} | Time : {beforeUnitIdResult?.GetMs}ms");
+            unitInfo.BeforeUnitId = beforeUnitIdResult?.Value;
 
-            StringResult afterUnitIdResult = await GetAfterUnitId(unitId, beforeUnitIdResult.Value);
-            DebugTerminal.Send($"Query : {afterUnitIdResult.Name} | Time : {afterUnitIdResult.GetMs}ms");
-            unitInfo.AfterUnitId = afterUnitIdResult.Value;
+            StringResult afterUnitIdResult = await GetAfterUnitId(unitId, beforeUnitIdResult?.Value);
+            DebugTerminal.Send($"Query : {afterUnitIdResult?.Name} | Time : {afterUnitIdResult?.GetMs}ms");
+            unitInfo.AfterUnitId = afterUnitIdResult?.Value;
 
             #endregion
 
@@ -215,12 +213,12 @@ namespace AnalyseToolQueryExtension
 
             // Get unit info from WIP
             WipInfo wipResult = await GetWipInfo(unitId);
-            DebugTerminal.Send($"Query : {wipResult.Name} | Time : {wipResult.GetMs}ms");
+            DebugTerminal.Send($"Query : {wipResult?.Name} | Time : {wipResult?.GetMs}ms");
             unitInfo.WipInfo = wipResult;
 
             // Get unit info from MAMA
             MamaInfo mamaResult = await GetMamaInfo(unitId);
-            DebugTerminal.Send($"Query : {mamaResult.Name} | Time : {mamaResult.GetMs}ms");
+            DebugTerminal.Send($"Query : {mamaResult?.Name} | Time : {mamaResult?.GetMs}ms");
             unitInfo.MamaInfo = mamaResult;
 
             // If wip record exists
@@ -229,8 +227,6 @@ namespace AnalyseToolQueryExtension
                 unitInfo.Material = wipResult.Material;
                 unitInfo.UnitIdType = wipResult.UnitIdType;
                 unitInfo.Order = wipResult.Order;
-                if (wipResult.IsHistory)
-                    unitInfo.Location = UnitLocation.WipHistory;
                 unitInfo.Location = wipResult.Result switch
                 {
                     UnitResult.Unknown   => UnitLocation.None,
@@ -240,26 +236,28 @@ namespace AnalyseToolQueryExtension
                     UnitResult.CheckedIn => UnitLocation.Wip,
                     _                    => unitInfo.Location
                 };
+                if (wipResult.IsHistory)
+                    unitInfo.Location = UnitLocation.WipHistory;
 
                 // Query WIPLOCK
                 if (!string.IsNullOrWhiteSpace(wipResult.LockId) && wipResult.LockId != "0")
                 {
                     LockInfo wipLockResult = await GetWipLockInfo(wipResult.LockId);
-                    DebugTerminal.Send($"Query : {wipLockResult.Name} | Time : {wipLockResult.GetMs}ms");
+                    DebugTerminal.Send($"Query : {wipLockResult?.Name} | Time : {wipLockResult?.GetMs}ms");
                     unitInfo.LockInfo = wipLockResult;
                 }
 
                 // Query material name
                 StringResult materialResult = await GetProductAnalyseMaterialName(wipResult.Material);
-                DebugTerminal.Send($"Query : {materialResult.Name} | Time : {materialResult.GetMs}ms");
-                if (string.IsNullOrWhiteSpace(materialResult.Value))
+                DebugTerminal.Send($"Query : {materialResult?.Name} | Time : {materialResult?.GetMs}ms");
+                if (string.IsNullOrWhiteSpace(materialResult?.Value))
                 {
                     StringResult materialDescriptionResult = await GetWipMaterialName(wipResult.Material);
-                    DebugTerminal.Send($"Query : {materialDescriptionResult.Name} | Time : {materialDescriptionResult.GetMs}ms");
+                    DebugTerminal.Send($"Query : {materialDescriptionResult?.Name} | Time : {materialDescriptionResult?.GetMs}ms");
                     materialResult = materialDescriptionResult;
                 }
 
-                unitInfo.Description = materialResult.Value;
+                unitInfo.Description = materialResult?.Value;
             }
 
             // If mama record exists
@@ -269,28 +267,28 @@ namespace AnalyseToolQueryExtension
                 const string revdescSplit = " | ";
 
                 StringResult materialResult = await GetProductAnalyseMaterialName(mamaResult.Material);
-                DebugTerminal.Send($"Query : {materialResult.Name} | Time : {materialResult.GetMs}ms");
+                DebugTerminal.Send($"Query : {materialResult?.Name} | Time : {materialResult?.GetMs}ms");
 
-                if (string.IsNullOrWhiteSpace(materialResult.Value))
+                if (string.IsNullOrWhiteSpace(materialResult?.Value))
                 {
                     StringResult materialDescriptionResult = await GetWipMaterialName(mamaResult.Material);
-                    DebugTerminal.Send($"Query : {materialDescriptionResult.Name} | Time : {materialDescriptionResult.GetMs}ms");
+                    DebugTerminal.Send($"Query : {materialDescriptionResult?.Name} | Time : {materialDescriptionResult?.GetMs}ms");
                     materialResult = materialDescriptionResult;
                 }
 
                 if (!string.IsNullOrWhiteSpace(wipResult?.UnitId) && wipResult.Result != UnitResult.Unknown)
                 {
                     StringResult wipMaterialResult = await GetProductAnalyseMaterialName(wipResult.Material);
-                    DebugTerminal.Send($"Query : {wipMaterialResult.Name} | Time : {wipMaterialResult.GetMs}ms");
+                    DebugTerminal.Send($"Query : {wipMaterialResult?.Name} | Time : {wipMaterialResult?.GetMs}ms");
 
-                    if (string.IsNullOrWhiteSpace(wipMaterialResult.Value))
+                    if (string.IsNullOrWhiteSpace(wipMaterialResult?.Value))
                     {
                         StringResult materialDescriptionResult = await GetWipMaterialName(wipResult.Material);
-                        DebugTerminal.Send($"Query : {materialDescriptionResult.Name} | Time : {materialDescriptionResult.GetMs}ms");
+                        DebugTerminal.Send($"Query : {materialDescriptionResult?.Name} | Time : {materialDescriptionResult?.GetMs}ms");
                         wipMaterialResult = materialDescriptionResult;
                     }
 
-                    unitInfo.Description = $"(WIP) {wipMaterialResult.Value}{descSplit}(MAMA) {materialResult.Value}";
+                    unitInfo.Description = $"(WIP) {wipMaterialResult?.Value}{descSplit}(MAMA) {materialResult?.Value}";
                     unitInfo.UnitIdType = $"(WIP) {wipResult.UnitIdType}{descSplit}(MAMA) {mamaResult.UnitIdType}";
                     unitInfo.Material = $"(WIP) {wipResult.Material}{revdescSplit}(MAMA) {mamaResult.Material}";
                     unitInfo.Location = wipResult.IsHistory ? UnitLocation.WipMama | UnitLocation.WipHistory : UnitLocation.WipMama;
@@ -300,13 +298,13 @@ namespace AnalyseToolQueryExtension
                     unitInfo.Location = UnitLocation.Mama;
                     unitInfo.Material = mamaResult.Material;
                     unitInfo.UnitIdType = mamaResult.UnitIdType;
-                    unitInfo.Description = materialResult.Value;
+                    unitInfo.Description = materialResult?.Value;
                 }
 
                 // Merge MAMA lock
                 if (unitInfo.LockInfo != null)
                 {
-                    unitInfo.LockInfo.LockComment += $" | {mamaResult.LockComment}";
+                    unitInfo.LockInfo.LockComment += string.IsNullOrEmpty(mamaResult.LockComment) ? string.Empty : $" | {mamaResult.LockComment}";
                 }
                 else
                 {
@@ -324,28 +322,28 @@ namespace AnalyseToolQueryExtension
 
             // Gets build info
             ArrayResult<BuildInfo> buildResult = await GetBuildInfo(unitId);
-            DebugTerminal.Send($"Query : {buildResult.Name} | Time : {buildResult.GetMs}ms");
-            unitInfo.BuildInfos = buildResult.Values;
+            DebugTerminal.Send($"Query : {buildResult?.Name} | Time : {buildResult?.GetMs}ms");
+            unitInfo.BuildInfos = buildResult?.Values;
 
             // Get operational state
             ArrayResult<EvaInfo> evaResult = await GetEvaInfo(unitId);
-            DebugTerminal.Send($"Query : {evaResult.Name} | Time : {evaResult.GetMs}ms");
-            unitInfo.EvaInfo = evaResult.Values;
+            DebugTerminal.Send($"Query : {evaResult?.Name} | Time : {evaResult?.GetMs}ms");
+            unitInfo.EvaInfo = evaResult?.Values;
 
-            foreach (EvaInfo run in unitInfo.EvaInfo?.Where(e => e.Result == UnitResult.Fail))
+            foreach (EvaInfo run in unitInfo.EvaInfo?.Where(e => e.Result == UnitResult.Fail) ?? Enumerable.Empty<EvaInfo>())
             {
                 ArrayResult<EvaTestRunInfo> evaFailTestInfoResult = await GetEvaFailTestRunInfo(unitId, run.RunKey, run.RunSeq);
-                DebugTerminal.Send($"Query : {evaFailTestInfoResult.Name} | Time : {evaFailTestInfoResult.GetMs}ms");
-                run.FailRuns = evaFailTestInfoResult.Values;
+                DebugTerminal.Send($"Query : {evaFailTestInfoResult?.Name} | Time : {evaFailTestInfoResult?.GetMs}ms");
+                run.FailRuns = evaFailTestInfoResult?.Values;
             }
 
             CarrierSubUnitInfo subUnitResult = await GetCarrierSubUnitInfo(unitId);
-            DebugTerminal.Send($"Query : {subUnitResult.Name} | Time : {subUnitResult.GetMs}ms");
+            DebugTerminal.Send($"Query : {subUnitResult?.Name} | Time : {subUnitResult?.GetMs}ms");
             unitInfo.CarrierUnitInfo = subUnitResult;
 
             ArrayResult<ProductAnalyzeInfo> productAnalyzeInfoArray = await GetProductAnalyseInfo(unitId);
-            DebugTerminal.Send($"Query : {productAnalyzeInfoArray.Name} | Time : {productAnalyzeInfoArray.GetMs}ms");
-            unitInfo.ProductAnalyzeInfo = productAnalyzeInfoArray.Values;
+            DebugTerminal.Send($"Query : {productAnalyzeInfoArray?.Name} | Time : {productAnalyzeInfoArray?.GetMs}ms");
+            unitInfo.ProductAnalyzeInfo = productAnalyzeInfoArray?.Values;
 
             #endregion
 
@@ -510,8 +508,9 @@ namespace AnalyseToolQueryExtension
                                               : null;
                             rtn.OrderLockId = reader["ORDER_LOCK_DESC"].ToString();
                             rtn.IsHistory = reader["IS_HISTORY"].ToString() == "TRUE";
-                            rtn.SetEndTime();
                         }
+
+                        rtn.SetEndTime();
 
                         return rtn;
                     }, qry);

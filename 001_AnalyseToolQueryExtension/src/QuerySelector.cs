@@ -53,15 +53,14 @@ namespace AnalyseToolQueryExtension
 
             Get(query, out string data);
 
-            // Keys are replaced as plain text in dictionary order, so a key that is a prefix of
-            // another key can change that longer placeholder first.
+            // Keys are replaced as plain text, longest first, so a key that is a prefix of another
+            // key cannot change that longer placeholder.
             if (properties != null && properties.Count > 0)
             {
-                properties.Keys.ToList().ForEach(ps =>
+                properties.Keys.OrderByDescending(k => k.Length).ToList().ForEach(ps =>
                 {
-                    // If the resource was not found, data is null here and Replace throws a
-                    // NullReferenceException.
-                    data = data.Replace(ps, QuoteLiteral(properties[ps]));
+                    // If the resource was not found, data stays null.
+                    data = data?.Replace(ps, QuoteLiteral(properties[ps]));
                 });
             }
 
@@ -73,11 +72,12 @@ namespace AnalyseToolQueryExtension
             if (string.IsNullOrEmpty(query)) return null;
 
             Get(query, out string data);
+            if (data == null) return null;
             
-            // blockName goes into the pattern without escaping, so regex characters in it act as
-            // regex syntax. The lazy group stops at the first "-- BLE" after the "-- BLS name"
-            // marker.
-            Regex regex = new Regex(@"-- BLS\s*" + blockName + @"\s*([\s\S]*?)-- BLE", RegexOptions.IgnoreCase);
+            // blockName is matched as plain text and must be followed by whitespace, so it never
+            // matches a longer name. The lazy group stops at the first "-- BLE" after the
+            // "-- BLS name" marker.
+            Regex regex = new Regex(@"-- BLS\s*" + Regex.Escape(blockName) + @"\s+([\s\S]*?)-- BLE", RegexOptions.IgnoreCase);
             Match match = regex.Match(data);
             
             if (!match.Success)
@@ -88,7 +88,7 @@ namespace AnalyseToolQueryExtension
 
             if (properties != null && properties.Count > 0)
             {
-                properties.Keys.ToList().ForEach(ps =>
+                properties.Keys.OrderByDescending(k => k.Length).ToList().ForEach(ps =>
                 {
                     outStr = outStr.Replace(ps, QuoteLiteral(properties[ps]));
                 });

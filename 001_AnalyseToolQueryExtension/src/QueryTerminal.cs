@@ -22,17 +22,18 @@ namespace AnalyseToolQueryExtension
 
         public async System.Threading.Tasks.Task ConnectAll()
         {
-            // Both clients share this try block, so a failure in the MES connect skips the
-            // ProductAnalyse connect. The error is only logged.
+            // A failure in the MES connect is only logged; the ProductAnalyse connect, which logs
+            // its own failures, still runs.
             try
             {
                 await MesDataBaseClient.Connect();
-                await ProductAnalyseDataBaseClient.Connect();
             }
             catch (Exception e)
             {
                 DebugTerminal.Send(e.Message);
             }
+
+            await ProductAnalyseDataBaseClient.Connect();
         }
 
         public async System.Threading.Tasks.Task Connect(ConnectionType type)
@@ -56,10 +57,9 @@ namespace AnalyseToolQueryExtension
         }
 
         /// <summary>
-        /// This is async void, so callers cannot await it and the disconnect finishes after the
-        /// call returns.
+        /// Callers await it, so the disconnect has finished before they reconnect or exit.
         /// </summary>
-        public async void DisconnectAll()
+        public async System.Threading.Tasks.Task DisconnectAll()
         {
             try
             {

@@ -46,13 +46,16 @@ namespace Oracle.ManagedDataAccess.Client
             return Task.CompletedTask;
         }
 
-        // Request boundaries only matter to a pooled server session; SQLite has none.
-        public void BeginRequest()
-        {
-        }
+        // Request boundaries only matter to a pooled server session; SQLite has none. Like every call that needs
+        // the session, they are refused on a connection that is not open.
+        public void BeginRequest() => EnsureOpen();
 
-        public void EndRequest()
+        public void EndRequest() => EnsureOpen();
+
+        private void EnsureOpen()
         {
+            if (State != ConnectionState.Open)
+                throw new InvalidOperationException("Connection must be open for this operation");
         }
 
         public OracleCommand CreateCommand() => new OracleCommand(this);

@@ -1,5 +1,5 @@
 -- Sample rows for the MES stand-in database (SQLite, made from 001's src/Resources/MesDatabase.sql).
--- U100 is in WIP only, U200 in MAMA only, U300 in both; JOB-1 has three steps.
+-- U100 is in WIP only, U200 in MAMA only, U300 in both, U400 in WIP history only; JOB-1 has three steps.
 INSERT INTO UNIT_ID_MAP VALUES ('U099', 'U100', '2026-01-05 08:00:00'), ('U100', 'U101', '2026-01-09 08:00:00');
 INSERT INTO STATION VALUES ('ST-10', 'Assembly'), ('ST-20', 'Final test');
 INSERT INTO MATERIAL VALUES ('MAT-A', 'Control board', 'FERT', 'BOARDS'), ('MAT-B', 'Housing', 'HALB', 'MECH'), ('MAT-C', 'Screw', 'ROH', 'MECH');
@@ -10,7 +10,8 @@ INSERT INTO JOB VALUES ('JOB-1', 'PROD', 'ORD-4711', 'MAT-A', '02', 'PP-A', '5',
     100, 40, 35, 2, 0, 0, 35, 98, 'USR-1', 13, '2025-12-20 12:00:00', '2026-01-08 12:00:00');
 INSERT INTO WIP VALUES ('U100', 'SERIAL', 'JOB-1', 0, 'S1', 'MAT-A', 'TEST', 'EQ-7', 'ST-20', 0, 0, 1, 0, '2026-01-05 08:00:00', '2026-01-08 11:00:00'),
     ('U300', 'SERIAL', 'JOB-1', 12, 'S1', 'MAT-A', 'ASSY', 'EQ-3', 'ST-10', 1, 0, 0, 0, '2026-01-06 08:00:00', '2026-01-07 10:00:00');
-INSERT INTO WIP_HISTORY VALUES ('U100', 'SERIAL', 'JOB-1', 0, 'S1', 'MAT-A', 'ASSY', 'EQ-3', 'ST-10', 0, 0, 1, 0, '2026-01-05 08:00:00', '2026-01-06 09:00:00');
+INSERT INTO WIP_HISTORY VALUES ('U100', 'SERIAL', 'JOB-1', 0, 'S1', 'MAT-A', 'ASSY', 'EQ-3', 'ST-10', 0, 0, 1, 0, '2026-01-05 08:00:00', '2026-01-06 09:00:00'),
+    ('U400', 'SERIAL', 'JOB-1', 0, 'S1', 'MAT-A', 'TEST', 'EQ-7', 'ST-20', 0, 0, 1, 0, '2025-11-05 08:00:00', '2025-11-06 09:00:00');
 INSERT INTO MAMA VALUES ('U200', 'MAMA_ID', 'MAT-B', 21, 'Returned by customer'), ('U300', 'MAMA_ID', 'MAT-B', 22, 'Rework');
 INSERT INTO EVA_RUN VALUES ('U100', 1001, 1, '2026-01-08 09:00:00', 'SERIAL', 'MAT-A', 'PASS', 'TP-FT', '3', 'ST-20', 'TSW', '4.1', 'ATE', 'JOB-1'),
     ('U100', 1002, 1, '2026-01-08 10:00:00', 'SERIAL', 'MAT-A', 'FAIL', 'TP-FT', '3', 'ST-20', 'TSW', '4.1', 'ATE', 'JOB-1');

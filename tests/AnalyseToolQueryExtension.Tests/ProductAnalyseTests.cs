@@ -47,7 +47,7 @@ namespace AnalyseToolQueryExtension.Tests
         public async Task QueryTerminalConnectsAndDisconnectsBoth()
         {
             var terminal = new QueryTerminal();
-            terminal.DisconnectAll();
+            await terminal.DisconnectAll();
             Assert.Null(await MesDataBaseClient.GetConnection(rawConnection: true));
             Assert.Null(await ProductAnalyseDataBaseClient.GetConnection(rawConnection: true));
 
@@ -85,6 +85,16 @@ namespace AnalyseToolQueryExtension.Tests
             Assert.Equal("T-CUR", Assert.Single(unit.EvaInfo.Single(e => e.Result == UnitResult.Fail).FailRuns).Id);
             Assert.Null(unit.EvaInfo.Single(e => e.Result == UnitResult.Pass).FailRuns);
             Assert.Equal("CAR-1", unit.CarrierUnitInfo.CarrierId);
+            Assert.Equal(2, unit.ProductAnalyzeInfo.Count);
+            Assert.Equal(UnitLocation.WipHistory, (await _query.GetUnitInfo("U400")).Location);
+        }
+
+        [Fact]
+        public async Task UnitInfoIsPartialWhenMesQueriesFail()
+        {
+            await MesDataBaseClient.Connect("Data Source=" + Path.GetTempFileName());
+            UnitInfo unit = await _query.GetUnitInfo("U100");
+            Assert.Equal(("U100", UnitLocation.None, null, null, null), (unit.UnitId, unit.Location, unit.WipInfo, unit.EvaInfo, unit.CarrierUnitInfo));
             Assert.Equal(2, unit.ProductAnalyzeInfo.Count);
         }
 

@@ -1,5 +1,5 @@
--- Queries that Query cuts out by name (QuerySelector: "-- BLS name" ... "-- BLE", first block whose name starts the
--- same way). Values come only through the :name placeholders, which QuerySelector replaces with quoted literals.
+-- Queries that Query cuts out by name (QuerySelector: "-- BLS name" ... "-- BLE", the first block of that name).
+-- Values come only through the :name placeholders, which QuerySelector replaces with quoted literals.
 -- Every block but PaMaterialName and ProductAnalyseInfo (SQL Server) runs on the MES (Oracle) database.
 
 -- BLS BeforeUnitId
