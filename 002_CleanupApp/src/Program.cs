@@ -227,10 +227,14 @@ namespace CleanupApp
                 // below never overlaps the uninstall.
                 uninstallProcess.WaitForExit();
                 logger.LogInfo("Uninstall process completed with exit code: " + uninstallProcess.ExitCode);
+                // A nonzero exit code means the uninstall failed; it is reported as an error and the
+                // preferences are left alone.
+                if (uninstallProcess.ExitCode != 0)
+                    throw new Exception("push_uninstall.bat exited with code " + uninstallProcess.ExitCode);
 
                 // After uninstall, clean preferences
                 logger.LogInfo("Starting preferences cleanup after uninstallation...");
-                bool cleanupSuccess = CleanupPreferences();
+                bool cleanupSuccess = CleanupPreferences(true);
 
                 if (cleanupSuccess)
                 {
@@ -304,7 +308,7 @@ namespace CleanupApp
                 logger.LogInfo("User confirmed Remove Preferences. Beginning cleanup process...");
 
                 // Perform cleanup
-                bool success = CleanupPreferences();
+                bool success = CleanupPreferences(false);
 
                 if (success)
                 {
@@ -387,15 +391,16 @@ namespace CleanupApp
 
         /// <summary>
         /// Returns true only when both the folder step and the registry step finished without an
-        /// exception. A folder or key that is missing still counts as success.
+        /// exception. A folder or key that is missing still counts as success. The machine-wide
+        /// install key is deleted only with removeInstallKey, after an uninstall.
         /// </summary>
-        static bool CleanupPreferences()
+        static bool CleanupPreferences(bool removeInstallKey)
         {
             bool overallSuccess = true;
-            string username = Environment.UserName;
 
-            // Delete user settings folder (complete folder deletion)
-            string userPrefFolder = @"C:\Users\" + username + @"\AppData\Roaming\IBM\SPSS Statistics\one";
+            // Delete user settings folder (complete folder deletion), in the user's roaming
+            // application data folder wherever the profile lies
+            string userPrefFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IBM", "SPSS Statistics", "one");
             try
             {
                 logger.LogInfo("Attempting to delete SPSS folder: " + userPrefFolder);
@@ -428,10 +433,13 @@ namespace CleanupApp
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\JavaSoft\Prefs\com", false);
                 logger.LogInfo("Successfully deleted registry entry: HKEY_CURRENT_USER\\Software\\JavaSoft\\Prefs\\com");
                 
-                // This line only runs if the HKCU deletion above succeeded, because both deletions
-                // share one try block.
-                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\IBM\SPSS Statistics", false);
-                logger.LogInfo("Successfully deleted registry entry: HKEY_LOCAL_MACHINE\\SOFTWARE\\IBM\\SPSS Statistics");
+                // This only runs after an uninstall and if the HKCU deletion above succeeded,
+                // because both deletions share one try block.
+                if (removeInstallKey)
+                {
+                    Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\IBM\SPSS Statistics", false);
+                    logger.LogInfo("Successfully deleted registry entry: HKEY_LOCAL_MACHINE\\SOFTWARE\\IBM\\SPSS Statistics");
+                }
             }
             catch (Exception ex)
             {

@@ -17,16 +17,20 @@ namespace CleanupApp.Tests
         private static readonly string LogPath = Path.Combine(Path.GetTempPath(), "SPSS_Cleanup_Log.txt");
         private static readonly string Batch = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "push_uninstall.bat");
         private readonly string _workDir = Path.Combine(Path.GetTempPath(), "cleanup-test-" + Guid.NewGuid().ToString("N"));
-        private readonly string _prefs = @"C:\Users\" + Environment.UserName + @"\AppData\Roaming\IBM\SPSS Statistics\one";
+        private readonly string _prefs;
 
+        // The user's application data folder is Mono's XDG_CONFIG_HOME, here a folder of the test's own.
         public ProgramTests()
         {
             Directory.CreateDirectory(_workDir);
             Environment.CurrentDirectory = _workDir;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_workDir, "config"));
+            _prefs = Path.Combine(_workDir, "config", "IBM", "SPSS Statistics", "one");
         }
 
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
             File.Delete(Batch);
             Environment.CurrentDirectory = Path.GetTempPath();
             Directory.Delete(_workDir, true);
@@ -85,8 +89,9 @@ namespace CleanupApp.Tests
         {
             Assert.False(Directory.Exists(_prefs));
             Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\JavaSoft\Prefs\com"));
-            Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\IBM\SPSS Statistics"));
         }
+
+        private static RegistryKey InstallKey() => Registry.LocalMachine.OpenSubKey(@"SOFTWARE\IBM\SPSS Statistics");
 
         [Fact]
         public void RefusesWhileSpssRuns()
@@ -119,6 +124,7 @@ namespace CleanupApp.Tests
             var (titles, log) = RunMain("Remove Preferences Only", "Yes", "OK");
             Assert.Equal(new[] { "SPSS Cleanup Tool", "Confirm Cleanup", "Cleanup Complete" }, titles);
             AssertPreferencesGone();
+            Assert.NotNull(InstallKey()); // the package stays installed
             Assert.Contains("Preferences cleanup completed successfully.", log);
         }
 
@@ -127,13 +133,14 @@ namespace CleanupApp.Tests
         {
             CreatePreferences();
             string marker = Path.Combine(_workDir, "uninstalled");
-            File.WriteAllText(Batch, "#!/bin/sh\nsleep 1\necho done > '" + marker + "'\nexit 3\n");
+            File.WriteAllText(Batch, "#!/bin/sh\nsleep 1\necho done > '" + marker + "'\nexit 0\n");
             Process.Start("chmod", "+x " + Batch).WaitForExit();
             var (titles, log) = RunMain("Uninstall", "Yes", "OK");
             Assert.Equal(new[] { "SPSS Cleanup Tool", "Confirm Uninstall", "Uninstall Complete" }, titles);
             Assert.True(File.Exists(marker));
-            Assert.Contains("Uninstall process completed with exit code: 3", log);
+            Assert.Contains("Uninstall process completed with exit code: 0", log);
             AssertPreferencesGone();
+            Assert.Null(InstallKey());
         }
 
         [Fact]
