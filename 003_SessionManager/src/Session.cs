@@ -234,7 +234,7 @@ namespace SessionManager
                         return JsonConvert.DeserializeObject<T>(text);
                     }
                 }
-            }).ConfigureAwait(false);
+            }, ct).ConfigureAwait(false);
         }
 
         private async Task<string> PostTextWithRetry(string relativeUrl, object body, bool expectJsonErrorOnFailure, CancellationToken ct)
@@ -264,7 +264,7 @@ namespace SessionManager
                         return payload;
                     }
                 }
-            }).ConfigureAwait(false);
+            }, ct).ConfigureAwait(false);
         }
 
         private async Task SendAndSaveBinaryWithRetry(string relativeUrl, object body, string savePath, CancellationToken ct)
@@ -304,10 +304,10 @@ namespace SessionManager
                 }
 
                 return 0;
-            }).ConfigureAwait(false);
+            }, ct).ConfigureAwait(false);
         }
 
-        private async Task<T> ExecuteWithRetry<T>(Func<int, Task<T>> action)
+        private async Task<T> ExecuteWithRetry<T>(Func<int, Task<T>> action, CancellationToken ct)
         {
             // The attempt counter is passed to the action but only used here for logging and
             // backoff.
@@ -325,7 +325,8 @@ namespace SessionManager
                     _opt.Logger.Error("API error (no retry): " + apiEx.ApiError, apiEx);
                     throw;
                 }
-                catch (TaskCanceledException tcx)
+                // Only a timeout is retried; the caller's own cancellation ends the call at once.
+                catch (TaskCanceledException tcx) when (!ct.IsCancellationRequested)
                 {
                     last = tcx;
                     _opt.Logger.Warn($"Timeout (attempt {i}/{attempts})");
@@ -350,7 +351,7 @@ namespace SessionManager
                 if (i < attempts)
                 {
                     var delay = BackoffDelay(i, _opt.BackoffBaseMs);
-                    await Task.Delay(delay).ConfigureAwait(false);
+                    await Task.Delay(delay, ct).ConfigureAwait(false);
                 }
             }
 
