@@ -54,13 +54,12 @@ namespace AnalyseToolQueryExtension
             Get(query, out string data);
 
             // Keys are replaced as plain text, longest first, so a key that is a prefix of another
-            // key cannot change that longer placeholder.
-            if (properties != null && properties.Count > 0)
+            // key cannot change that longer placeholder. A resource that was not found stays null.
+            if (data != null && properties != null && properties.Count > 0)
             {
                 properties.Keys.OrderByDescending(k => k.Length).ToList().ForEach(ps =>
                 {
-                    // If the resource was not found, data stays null.
-                    data = data?.Replace(ps, QuoteLiteral(properties[ps]));
+                    data = data.Replace(ps, QuoteLiteral(properties[ps]));
                 });
             }
 
