@@ -229,11 +229,11 @@ namespace AnalyseToolQueryExtension
                 unitInfo.Order = wipResult.Order;
                 unitInfo.Location = wipResult.Result switch
                 {
-                    UnitResult.Unknown   => UnitLocation.None,
+                    UnitResult.None      => UnitLocation.None,
                     UnitResult.Scrapped  => UnitLocation.Wip,
-                    UnitResult.Yield     => UnitLocation.Wip,
-                    UnitResult.Loss      => UnitLocation.Wip,
-                    UnitResult.CheckedIn => UnitLocation.Wip,
+                    UnitResult.Pass      => UnitLocation.Wip,
+                    UnitResult.Scrap     => UnitLocation.Wip,
+                    UnitResult.CheckIn   => UnitLocation.Wip,
                     _                    => unitInfo.Location
                 };
                 if (wipResult.IsHistory)
@@ -276,7 +276,7 @@ namespace AnalyseToolQueryExtension
                     materialResult = materialDescriptionResult;
                 }
 
-                if (!string.IsNullOrWhiteSpace(wipResult?.UnitId) && wipResult.Result != UnitResult.Unknown)
+                if (!string.IsNullOrWhiteSpace(wipResult?.UnitId) && wipResult.Result != UnitResult.None)
                 {
                     StringResult wipMaterialResult = await GetProductAnalyseMaterialName(wipResult.Material);
                     DebugTerminal.Send($"Query : {wipMaterialResult?.Name} | Time : {wipMaterialResult?.GetMs}ms");

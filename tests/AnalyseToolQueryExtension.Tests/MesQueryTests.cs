@@ -65,10 +65,10 @@ namespace AnalyseToolQueryExtension.Tests
         {
             WipInfo wip = await _query.GetWipInfo("U300");
             Assert.Equal(("JOB-1", "12", "MAT-A", "Assembly", "Order hold", false), (wip.Order, wip.LockId, wip.Material, wip.StationDescription, wip.OrderLockId, wip.IsHistory));
-            Assert.Equal(UnitResult.CheckedIn, wip.Result);
+            Assert.Equal(UnitResult.CheckIn, wip.Result);
             Assert.Equal(new DateTime(2026, 1, 7, 10, 0, 0), wip.Updated);
             Assert.Null(wip.OrderTerminated);
-            Assert.Equal(UnitResult.Yield, (await _query.GetWipInfo("U100")).Result);
+            Assert.Equal(UnitResult.Pass, (await _query.GetWipInfo("U100")).Result);
             Assert.Equal("", (await _query.GetWipInfo("U999")).UnitId);
 
             LockInfo lockInfo = await _query.GetWipLockInfo("13");

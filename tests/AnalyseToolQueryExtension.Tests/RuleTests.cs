@@ -14,11 +14,11 @@ namespace AnalyseToolQueryExtension.Tests
         {
             Assert.Equal(new[] { UnitResult.Pass, UnitResult.Fail, UnitResult.Scrap, UnitResult.CheckIn, UnitResult.None },
                 new[] { "p", "FAIL", "s", "ChackIn", "checkin" }.Select(Converters.StringToUnitResult).ToArray());
-            Assert.Equal("CHACKIN", Converters.UnitStateToString(UnitResult.CheckedIn));
-            Assert.Equal(UnitResult.Scrap, Converters.StringToUnitResult(Converters.UnitStateToString(UnitResult.Loss)));
+            Assert.Equal("CHACKIN", Converters.UnitStateToString(UnitResult.CheckIn));
+            Assert.Equal(UnitResult.Scrap, Converters.StringToUnitResult(Converters.UnitStateToString(UnitResult.Scrap)));
             Assert.Equal(UnitResult.Fail, Converters.ResArrayToUnitState("0", "1", "1", "0"));
-            Assert.Equal(UnitResult.Loss, Converters.ResArrayToUnitState("0", "0", "0", "1"));
-            Assert.Equal(UnitResult.Unknown, Converters.ResArrayToUnitState("0", "0", "0", "0"));
+            Assert.Equal(UnitResult.Scrap, Converters.ResArrayToUnitState("0", "0", "0", "1"));
+            Assert.Equal(UnitResult.None, Converters.ResArrayToUnitState("0", "0", "0", "0"));
             Assert.Equal(UnitResult.CheckIn, Converters.ResArrayToUnitState(null, "1", "1", "1"));
             Assert.Equal(BuildType.Semi, Converters.StringToBuildType("semi"));
             Assert.Equal(BuildType.None, Converters.StringToBuildType("kit"));

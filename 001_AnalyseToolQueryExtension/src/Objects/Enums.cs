@@ -8,10 +8,6 @@ namespace AnalyseToolQueryExtension.Objects
         ProductAnalyseDataBase
     }
 
-    /// <summary>
-    /// Converters sets the WIP result as CheckIn/Fail/Pass/Scrap and GetUnitInfo reads it as
-    /// CheckedIn/Yield/Loss, so those names share one value each; Unknown is None.
-    /// </summary>
     public enum UnitResult
     {
         None = 0,
@@ -19,11 +15,7 @@ namespace AnalyseToolQueryExtension.Objects
         Fail = 2,
         Scrap = 3,
         CheckIn = 4,
-        Scrapped = 5,
-        Unknown = None,
-        Yield = Pass,
-        Loss = Scrap,
-        CheckedIn = CheckIn
+        Scrapped = 5
     }
 
     [Flags]
