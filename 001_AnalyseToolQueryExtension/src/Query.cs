@@ -264,7 +264,6 @@ namespace AnalyseToolQueryExtension
             if (!string.IsNullOrWhiteSpace(mamaResult?.UnitId))
             {
                 const string descSplit = " | ";
-                const string revdescSplit = " | ";
 
                 StringResult materialResult = await GetProductAnalyseMaterialName(mamaResult.Material);
                 DebugTerminal.Send($"Query : {materialResult?.Name} | Time : {materialResult?.GetMs}ms");
@@ -290,7 +289,7 @@ namespace AnalyseToolQueryExtension
 
                     unitInfo.Description = $"(WIP) {wipMaterialResult?.Value}{descSplit}(MAMA) {materialResult?.Value}";
                     unitInfo.UnitIdType = $"(WIP) {wipResult.UnitIdType}{descSplit}(MAMA) {mamaResult.UnitIdType}";
-                    unitInfo.Material = $"(WIP) {wipResult.Material}{revdescSplit}(MAMA) {mamaResult.Material}";
+                    unitInfo.Material = $"(WIP) {wipResult.Material}{descSplit}(MAMA) {mamaResult.Material}";
                     unitInfo.Location = wipResult.IsHistory ? UnitLocation.WipMama | UnitLocation.WipHistory : UnitLocation.WipMama;
                 }
                 else
@@ -538,7 +537,7 @@ namespace AnalyseToolQueryExtension
         /// </returns>
         /// <remarks>
         /// Метод выполняет запрос к MES через <see cref="ExecuteMesQuery"/> с использованием SQL  
-        /// из файла <c>DefaultQueries.xml</c> (ключ: <c>"WipLockInfo"</c>).  
+        /// из файла <c>DefaultQueries.sql</c> (ключ: <c>"WipLockInfo"</c>).  
         /// Возвращаемые поля:  
         /// - <c>JOB</c> → <see cref="LockInfo.Order"/>  
         /// - <c>LOCK_DESCRIPT</c> → <see cref="LockInfo.LockId"/>  
@@ -1101,7 +1100,7 @@ namespace AnalyseToolQueryExtension
 
         /// <summary>
         /// Получает информацию о билдах юнита из базы данных MES по его уникальному идентификатору.
-        /// Использует SQL-запрос из <c>DefaultQueries.xml</c> (ключ: <c>"BuildInfo"</c>) и возвращает список строк
+        /// Использует SQL-запрос из <c>DefaultQueries.sql</c> (ключ: <c>"BuildInfo"</c>) и возвращает список строк
         /// в виде объекта <see cref="ArrayResult{BuildInfo}"/>.
         /// </summary>
         /// <param name="unitId">Глобальный идентификатор юнита.</param>
@@ -1601,7 +1600,7 @@ namespace AnalyseToolQueryExtension
 
             try
             {
-                ArrayResult<OrderStep> r = await ExecuteMesQuery(
+                ArrayResult<OrderStep> flowBase = await ExecuteMesQuery(
                     async cmd =>
                     {
                         using OracleDataReader reader = await cmd.ExecuteReaderAsync(_cancellationToken);
@@ -1675,8 +1674,6 @@ namespace AnalyseToolQueryExtension
 
                         return rtn;
                     }, qry);
-
-                ArrayResult<OrderStep> flowBase = r;
 
                 string flowQry = QuerySelector.Get(
                     "DefaultQueries",
