@@ -62,21 +62,21 @@ namespace AnalyseToolQueryExtension
             /// Keeps the delegate out of the debugger's variable views.
             /// </summary>
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            private Action<string> em = null;
+            private Action<string> _writeAction = null;
 
-            public DebugListener(Action<string> writeAction) => em = writeAction;
+            public DebugListener(Action<string> writeAction) => _writeAction = writeAction;
 
             public override void Write(string message)
             {
                 // A null message is passed on as an empty string.
-                em.Invoke(message ?? "");
+                _writeAction.Invoke(message ?? "");
             }
 
             public override void WriteLine(string message)
             {
                 // The added newline plus Console.WriteLine's own gives a blank line after each
                 // echoed debug line.
-                em.Invoke(message + Environment.NewLine);
+                _writeAction.Invoke(message + Environment.NewLine);
             }
         }
     }

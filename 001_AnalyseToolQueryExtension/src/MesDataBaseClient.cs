@@ -11,12 +11,10 @@ namespace AnalyseToolQueryExtension
     /// </summary>
     public static class MesDataBaseClient
     {
-        private static OracleConnection
-            _connection;
+        private static OracleConnection _connection;
 
-        private const
-            string ConString =
-                "User Id=<user>;Password=<password>;Data Source=mesdb.example:1521/reporting;Max Pool Size=50;Min Pool Size=5;Pooling=true;Statement Cache Size=20;Connection Timeout=60;Connection Lifetime=120;Self Tuning=false;Statement Cache Purge=true;Incr Pool Size=2;Decr Pool Size=1";
+        private const string ConString =
+            "User Id=<user>;Password=<password>;Data Source=mesdb.example:1521/reporting;Max Pool Size=50;Min Pool Size=5;Pooling=true;Statement Cache Size=20;Connection Timeout=60;Connection Lifetime=120;Self Tuning=false;Statement Cache Purge=true;Incr Pool Size=2;Decr Pool Size=1";
 
         public static async Task Connect(string customConnectionString = null)
         {

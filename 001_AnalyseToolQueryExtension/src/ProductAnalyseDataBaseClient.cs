@@ -14,12 +14,10 @@ namespace AnalyseToolQueryExtension
     /// </summary>
     public static class ProductAnalyseDataBaseClient
     {
-        private static SqlConnection
-            _connection;
+        private static SqlConnection _connection;
 
-        private const
-            string ConString =
-                "Data Source=sqlserver.example;Initial Catalog=ProductionAnalyze;Persist Security Info=False;User ID=<user>;Password=<password>;TrustServerCertificate=False;MultipleActiveResultSets=True";
+        private const string ConString =
+            "Data Source=sqlserver.example;Initial Catalog=ProductionAnalyze;Persist Security Info=False;User ID=<user>;Password=<password>;TrustServerCertificate=False;MultipleActiveResultSets=True";
 
         
 

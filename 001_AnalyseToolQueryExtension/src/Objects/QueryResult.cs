@@ -5,7 +5,7 @@ namespace AnalyseToolQueryExtension.Objects
     using System;
 
 
-    // ✅ Base result type
+    // Base result type
     public class QueryResult
     {
         /// <summary>
@@ -28,7 +28,7 @@ namespace AnalyseToolQueryExtension.Objects
         public double GetMs => StartTime != null && EndTime != null ? (EndTime - StartTime).Value.TotalMilliseconds : 0;
     }
 
-    // ✅ String result wrapper
+    // String result wrapper
     public class StringResult : QueryResult
     {
         /// <summary>
