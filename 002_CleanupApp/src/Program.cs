@@ -97,7 +97,7 @@ namespace CleanupApp
                 Font = new Font("Segoe UI", 10)
             };
 
-            Button reinstallButton = new Button()
+            Button uninstallButton = new Button()
             {
                 Text = "Uninstall",
                 Location = new System.Drawing.Point(20, 60),
@@ -106,7 +106,7 @@ namespace CleanupApp
                 Font = new Font("Segoe UI", 9)
             };
 
-            Label reinstallDescLabel = new Label()
+            Label uninstallDescLabel = new Label()
             {
                 Text = "Uninstalls SPSS completely and clears all preferences",
                 Location = new System.Drawing.Point(40, 90),
@@ -133,14 +133,14 @@ namespace CleanupApp
                 Font = new Font("Segoe UI", 8)
             };
 
-            reinstallButton.Click += (sender, e) =>
+            uninstallButton.Click += (sender, e) =>
             {
                 logger.LogInfo("User selected: Uninstall");
                 // The choice form is closed before the long-running work starts, so the dialog is
                 // not left on screen during the uninstall; the work itself still runs inside the
                 // Click handler.
                 choiceForm.Close();
-                PerformCleanReinstall();
+                PerformUninstall();
             };
 
             prefsButton.Click += (sender, e) =>
@@ -151,8 +151,8 @@ namespace CleanupApp
             };
 
             choiceForm.Controls.Add(label);
-            choiceForm.Controls.Add(reinstallButton);
-            choiceForm.Controls.Add(reinstallDescLabel);
+            choiceForm.Controls.Add(uninstallButton);
+            choiceForm.Controls.Add(uninstallDescLabel);
             choiceForm.Controls.Add(prefsButton);
             choiceForm.Controls.Add(prefsDescLabel);
 
@@ -160,7 +160,7 @@ namespace CleanupApp
             choiceForm.ShowDialog();
         }
 
-        static void PerformCleanReinstall()
+        static void PerformUninstall()
         {
             try
             {
